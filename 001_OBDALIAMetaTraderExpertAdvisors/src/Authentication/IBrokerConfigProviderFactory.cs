@@ -1,0 +1,7 @@
+namespace OBDALIA.MetaTrader.ExpertAdvisors.Authentication
+{
+    public interface IBrokerConfigProviderFactory
+    {
+        IBrokerConfigProvider Create();
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+
+namespace OBDALIA.MetaTrader.ExpertAdvisors
+{
+    public interface ICommandSource<TCommand>
+    {
+        void Start();
+        void Stop();
+        void Send(TCommand command);
+        IDisposable Subscribe(IObserver<TCommand> observer);
+
+        bool IsStarted();
+    }
+}

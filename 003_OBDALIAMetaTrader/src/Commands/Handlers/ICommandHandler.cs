@@ -1,0 +1,10 @@
+using System.Threading;
+using OBDALIA.MetaTrader.Commands.Responses;
+
+namespace OBDALIA.MetaTrader.Commands.Handlers
+{
+    public interface ICommandHandler
+    {
+        CommandResponse Handle(Commands.ICommand command, Configuration configuration, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,9 @@
+namespace OBDALIA.MetaTrader.Commands
+{
+    public interface ICommand
+    {
+        string CommandType { get; }
+
+        string Target { get; }
+    }
+}

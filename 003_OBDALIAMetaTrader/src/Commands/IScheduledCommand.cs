@@ -1,0 +1,7 @@
+namespace OBDALIA.MetaTrader.Commands
+{
+    public interface IScheduledCommand
+    {
+        bool CanHandle(string indicatorType);
+    }
+}

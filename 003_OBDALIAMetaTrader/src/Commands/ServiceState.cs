@@ -1,0 +1,8 @@
+namespace OBDALIA.MetaTrader.Commands
+{
+    public enum ServiceState
+    {
+        Stopped,
+        Running
+    }
+}

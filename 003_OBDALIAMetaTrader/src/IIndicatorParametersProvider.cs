@@ -1,0 +1,7 @@
+namespace OBDALIA.MetaTrader
+{
+    internal interface IIndicatorParametersProvider
+    {
+        IndicatorInitializationParameters GetInitializationParameters(string indicatorUniqueId);
+    }
+}

@@ -1,0 +1,7 @@
+namespace OBDALIA.MetaTrader
+{
+    public interface IMessageLogger
+    {
+        void LogMessage(string message);
+    }
+}

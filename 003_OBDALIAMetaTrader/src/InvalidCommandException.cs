@@ -1,0 +1,9 @@
+using System;
+
+namespace OBDALIA.MetaTrader
+{
+    public class InvalidCommandException : Exception
+    {
+        public InvalidCommandException() { }
+    }
+}

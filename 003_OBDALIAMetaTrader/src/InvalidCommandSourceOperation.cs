@@ -1,0 +1,8 @@
+using System;
+namespace OBDALIA.MetaTrader
+{
+    public class InvalidCommandSourceOperation : Exception
+    {
+        public InvalidCommandSourceOperation(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,10 @@
+namespace OBDALIA.MetaTrader
+{
+    public enum OperationStatus
+    {
+        Unknown,
+        InProgress,
+        Completed,
+        Failed
+    }
+}
