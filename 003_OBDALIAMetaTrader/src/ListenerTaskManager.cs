@@ -26,6 +26,7 @@ namespace OBDALIA.MetaTrader
         private static volatile object _sharedStaticLock = new object();
 
         private volatile object _sharedLock = new object();
+        private volatile object _serviceStateLock = new object();
         private volatile Task _listener;
         private volatile CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
         private CancellationToken _cancellationToken;
@@ -710,7 +711,7 @@ namespace OBDALIA.MetaTrader
 
         private void HandleSetStateCommand(SetStateCommand setStateCommand, IndicatorTaskInfo taskInfo)
         {
-            lock (_sharedLock)
+            lock (_serviceStateLock)
             {
                 _logger.Trace(String.Format("Service state changed to {0}, Indicator Id = {1}", setStateCommand.State, taskInfo.Parameters.IndicatorUniqueId));
                 
