@@ -189,12 +189,13 @@ namespace OBDALIA.Tests
                 for (var i = 0; i < 20; i++)
                 {
                     Start("closing", DefaultIndicatorTypes.Lines, "EURUSD");
-                    var shutdown = System.Threading.Tasks.Task.Run(() =>
+                    var shutdown = new Thread(() =>
                     {
                         Indicator.SetState("closing", false);
                         Indicator.Shutdown("closing");
-                    });
-                    Assert.True(shutdown.Wait(TimeSpan.FromSeconds(10)), "Shutdown hung in round " + i);
+                    }) { IsBackground = true };
+                    shutdown.Start();
+                    Assert.True(shutdown.Join(TimeSpan.FromSeconds(10)), "Shutdown hung in round " + i);
                 }
             }
         }
