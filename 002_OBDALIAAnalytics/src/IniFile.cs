@@ -25,7 +25,7 @@ namespace OBDALIA.Analytics
 
             string currentSection = null;
 
-            const string regexMatch = @"(\w*)\s*=\s*(\w*)";
+            const string regexMatch = @"(\w*)\s*=\s*([^=]*)";
 
             foreach (var line in lines)
             {
@@ -47,7 +47,7 @@ namespace OBDALIA.Analytics
                 {
                     var matches = Regex.Matches(line, regexMatch);
 
-                    if (matches.Count != 1)
+                    if (currentSection == null || matches.Count != 1)
                     {
                         return false;
                     }
@@ -55,10 +55,10 @@ namespace OBDALIA.Analytics
                     switch (matches[0].Groups.Count)
                     {
                         case 2:
-                            _sections[currentSection].Add(matches[0].Groups[1].Value, null);
+                            _sections[currentSection][matches[0].Groups[1].Value] = null;
                             break;
                         case 3:
-                            _sections[currentSection].Add(matches[0].Groups[1].Value, matches[0].Groups[2].Value);
+                            _sections[currentSection][matches[0].Groups[1].Value] = matches[0].Groups[2].Value.TrimEnd();
                             break;
                         default:
                             return false;
