@@ -78,12 +78,12 @@ namespace OBDALIA.MetaTrader
 
                     foreach (var worker in _workers.Values)
                     {
-                        worker.Dispose();
+                        if (worker.IsCompleted) worker.Dispose();
                     }
 
                     foreach (var worker in _scheduledWorkers.Values)
                     {
-                        worker.Dispose();
+                        if (worker.IsCompleted) worker.Dispose();
                     }
                 }
 

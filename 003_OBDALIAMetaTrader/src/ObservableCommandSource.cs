@@ -30,8 +30,11 @@ namespace OBDALIA.MetaTrader
                 {
                     if (disposing && _observer != null)
                     {
-                        if (_observers.Contains(_observer))
-                            _observers.Remove(_observer);
+                        lock (_observers)
+                        {
+                            if (_observers.Contains(_observer))
+                                _observers.Remove(_observer);
+                        }
                     }
 
                     disposedValue = true;
@@ -56,6 +59,7 @@ namespace OBDALIA.MetaTrader
         private Logger _logger = LogManager.GetCurrentClassLogger();
 
         private readonly object _lock = new object();
+        private readonly object _cancellationLock = new object();
         private readonly ManualResetEventSlim _startedEvent = new ManualResetEventSlim();
         private bool _started;
 
@@ -63,21 +67,27 @@ namespace OBDALIA.MetaTrader
         {
             get
             {
-                if (_cancellationTokenSource == null)
+                lock (_cancellationLock)
                 {
-                    _cancellationTokenSource = new CancellationTokenSource();
-                    _cancellationToken = _cancellationTokenSource.Token;
-                }
+                    if (_cancellationTokenSource == null)
+                    {
+                        _cancellationTokenSource = new CancellationTokenSource();
+                        _cancellationToken = _cancellationTokenSource.Token;
+                    }
 
-                return _cancellationToken;
+                    return _cancellationToken;
+                }
             }
         }
 
         public IDisposable Subscribe(IObserver<TCommand> observer)
         {
-            if (!_observers.Contains(observer))
+            lock (_observers)
             {
-                _observers.Add(observer);
+                if (!_observers.Contains(observer))
+                {
+                    _observers.Add(observer);
+                }
             }
 
             return new Unsubscriber(_observers, observer);
@@ -105,7 +115,13 @@ namespace OBDALIA.MetaTrader
 
         protected virtual void Notify(TCommand command)
         {
-            foreach (IObserver<TCommand> observer in _observers)
+            IObserver<TCommand>[] observers;
+            lock (_observers)
+            {
+                observers = _observers.ToArray();
+            }
+
+            foreach (IObserver<TCommand> observer in observers)
             {
                 // If cancellation was requested, stop notifying observers
                 if (CancellationToken.IsCancellationRequested) {
@@ -132,18 +148,24 @@ namespace OBDALIA.MetaTrader
                     _cancellationTokenSource.Cancel();
 
                     _consumerTask.Wait();
-                    _cancellationTokenSource.Dispose();
-                    _cancellationTokenSource = null;
-
-                    foreach (var observer in _observers.ToArray())
+                    lock (_cancellationLock)
                     {
-                        if (_observers.Contains(observer))
-                        {
-                            observer.OnCompleted();
-                        }
+                        _cancellationTokenSource.Dispose();
+                        _cancellationTokenSource = null;
                     }
 
-                    _observers.Clear();
+                    lock (_observers)
+                    {
+                        foreach (var observer in _observers.ToArray())
+                        {
+                            if (_observers.Contains(observer))
+                            {
+                                observer.OnCompleted();
+                            }
+                        }
+
+                        _observers.Clear();
+                    }
                 }
                 catch (Exception ex)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using OBDALIA.MetaTrader;
 using OBDALIA.MetaTrader.Commands;
@@ -60,6 +61,20 @@ namespace OBDALIA.Tests
                 return found != null;
             }), "no " + commandType + " response for " + indicatorUniqueId);
             return found;
+        }
+
+        private sealed class CommandObserver : IObserver<string>
+        {
+            private readonly Action _onNext;
+
+            public CommandObserver(Action onNext)
+            {
+                _onNext = onNext;
+            }
+
+            public void OnNext(string command) { _onNext(); }
+            public void OnError(Exception error) { }
+            public void OnCompleted() { }
         }
 
         [Theory]
@@ -219,6 +234,42 @@ namespace OBDALIA.Tests
                     Shutdown("log");
                 }
             }
+        }
+
+        [Fact]
+        public void CommandSource_NotifiesEveryObserverWhileAnotherThreadSubscribes()
+        {
+            var source = new ObservableCommandSource<string>();
+            var received = new ManualResetEventSlim();
+            source.Subscribe(new CommandObserver(() =>
+            {
+                var subscriber = new Thread(() => source.Subscribe(new CommandObserver(() => { })));
+                subscriber.Start();
+                subscriber.Join();
+            }));
+            source.Subscribe(new CommandObserver(received.Set));
+            source.Start();
+            try
+            {
+                source.Send("command");
+                Assert.True(received.Wait(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                source.Stop();
+            }
+        }
+
+        [Fact]
+        public void IndicatorTaskInfo_DisposesWhileAWorkerIsStillRunning()
+        {
+            var release = new ManualResetEventSlim();
+            var info = new IndicatorTaskInfo();
+            info.Workers.TryAdd(1, Task.Run(() => { release.Wait(); return (CommandResponse)null; }));
+            info.ScheduledTaskWorkers.TryAdd(2, Task.FromResult<CommandResponse>(null));
+
+            info.Dispose();
+            release.Set();
         }
     }
 }

@@ -12,6 +12,7 @@ namespace OBDALIA.MetaTrader.Extensions
             process.EnableRaisingEvents = true;
 
             process.Exited += (sender, args) => tcs.TrySetResult(null);
+            if (process.HasExited) tcs.TrySetResult(null);
             if (cancellationToken != default(CancellationToken)) {
                 cancellationToken.Register(() => tcs.TrySetCanceled());
             }
