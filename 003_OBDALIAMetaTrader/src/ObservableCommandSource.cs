@@ -201,7 +201,7 @@ namespace OBDALIA.MetaTrader
                                 _logger.Error(ex, "Unexpected exception while retrieving command from command queue");
                             }
                         }
-                    }, CancellationToken, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+                    }, CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default); // not cancelled before it runs: Stop waits for it
                    
                     _started = true;
                     _startedEvent.Set();

@@ -237,10 +237,16 @@ namespace OBDALIA.Tests
         }
 
         [Fact]
-        public void CommandSource_NotifiesEveryObserverWhileAnotherThreadSubscribes()
+        public void CommandSource_NotifiesEveryObserverAfterQuickRestartsAndWhileAnotherThreadSubscribes()
         {
             var source = new ObservableCommandSource<string>();
             var received = new ManualResetEventSlim();
+            for (var i = 0; i < 200; i++)
+            {
+                source.Start();
+                source.Stop();
+            }
+
             source.Subscribe(new CommandObserver(() =>
             {
                 var subscriber = new Thread(() => source.Subscribe(new CommandObserver(() => { })));

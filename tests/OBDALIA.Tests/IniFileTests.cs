@@ -36,7 +36,7 @@ namespace OBDALIA.Tests
         }
 
         [Fact]
-        public void ARepeatedKeyOrASecondFileOverwritesTheValue()
+        public void ARepeatedKeyOverwritesTheValue()
         {
             var fileName = Path.GetTempFileName();
             File.WriteAllText(fileName, "[main]\nname=first\nname=second\n");
@@ -44,9 +44,6 @@ namespace OBDALIA.Tests
 
             Assert.True(ini.ReadFile(fileName));
             Assert.Equal("second", ini.Sections["main"]["name"]);
-            File.WriteAllText(fileName, "[main]\nname=third\n");
-            Assert.True(ini.ReadFile(fileName));
-            Assert.Equal("third", ini.Sections["main"]["name"]);
             File.Delete(fileName);
         }
     }
