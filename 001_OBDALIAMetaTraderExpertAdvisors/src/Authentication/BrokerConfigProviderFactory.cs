@@ -5,7 +5,7 @@ namespace OBDALIA.MetaTrader.ExpertAdvisors.Authentication
     public class BrokerConfigProviderFactory : IBrokerConfigProviderFactory
     {
         public static readonly string TCBrokerConfigProviderName = "tc";
-        public static readonly string GalreLinBrokerConfigProviderName = "galrelin";
+        public static readonly string GalrelinBrokerConfigProviderName = "galrelin";
 
         private static readonly BrokerConfigProviderFactory _currentInstance = new BrokerConfigProviderFactory(ProductsBrowser.Configuration);
 
@@ -17,7 +17,7 @@ namespace OBDALIA.MetaTrader.ExpertAdvisors.Authentication
             new Dictionary<string, IBrokerConfigProvider>()
             {
                 { TCBrokerConfigProviderName.ToLower(), new TCBrokerConfigProvider() },
-                { GalreLinBrokerConfigProviderName.ToLower(), new GalrelinBrokerConfigProvider() },
+                { GalrelinBrokerConfigProviderName.ToLower(), new GalrelinBrokerConfigProvider() },
             };
 
         public BrokerConfigProviderFactory(EAConfiguration configuration) =>
