@@ -10,7 +10,7 @@ namespace OBDALIA.MetaTrader.Commands.Responses
     {
         public static string SerializeNoResponse()
         {
-            var noResponse = new CommandResponse("NoResponse", string.Empty);
+            var noResponse = new CommandResponse(DefaultCommandNames.NoResponse, string.Empty);
             return noResponse.Serialize();
         }
 
