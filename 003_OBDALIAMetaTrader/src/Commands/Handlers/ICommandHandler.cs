@@ -5,6 +5,6 @@ namespace OBDALIA.MetaTrader.Commands.Handlers
 {
     public interface ICommandHandler
     {
-        CommandResponse Handle(Commands.ICommand command, Configuration configuration, CancellationToken cancellationToken);
+        CommandResponse Handle(ICommand command, Configuration configuration, CancellationToken cancellationToken);
     }
 }

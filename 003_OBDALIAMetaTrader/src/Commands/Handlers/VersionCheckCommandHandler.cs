@@ -22,7 +22,6 @@ namespace OBDALIA.MetaTrader.Commands.Handlers
 
             var webClient = new AsyncWebClient(cancellationToken);
             
-            var versionCheckCommand = (VersionCheckCommand) command;
             var result = new VersionCommandResponse { IsNewVersion = false, Version = configuration.Version, Success = false, ExitCode = 0};
             var apiUrl = configuration.Api + "version?" + configuration.Version;
             _logger.Trace("VersionCheckCommandHandler request URL: " + apiUrl);
@@ -132,7 +131,7 @@ namespace OBDALIA.MetaTrader.Commands.Handlers
             return result;
         }
 
-        private async Task<bool> DownloadInstallerAsync(string url, System.IO.Stream outputStream, CancellationToken cancellationToken)
+        private async Task<bool> DownloadInstallerAsync(string url, Stream outputStream, CancellationToken cancellationToken)
         {
             System.Net.ServicePointManager.Expect100Continue = true;
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Ssl3
