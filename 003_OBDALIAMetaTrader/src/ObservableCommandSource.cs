@@ -184,13 +184,14 @@ namespace OBDALIA.MetaTrader
 
                 try
                 {
+                    var cancellationToken = CancellationToken; // made before the consumer runs, so Stop always has it to cancel
                     _consumerTask = Task.Factory.StartNew(() => 
                     {
                         TCommand command;
 
-                        while (!CancellationToken.IsCancellationRequested) {
+                        while (!cancellationToken.IsCancellationRequested) {
                             try {
-                                if (_commandQueue.TryTake(out command, -1, CancellationToken)) {
+                                if (_commandQueue.TryTake(out command, -1, cancellationToken)) {
                                     Notify(command);
                                 }
                             }
